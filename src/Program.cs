@@ -65,6 +65,7 @@ namespace ComponentInstaller
         public bool IsInstalled()
         {
             var win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (win == "") win = Environment.GetEnvironmentVariable("windir") ?? win; // Mono names no Windows folder
             return Files.All(f =>
             {
                 if (!Environment.Is64BitProcess && f.StartsWith(@"System32\", StringComparison.OrdinalIgnoreCase))
