@@ -125,7 +125,10 @@ namespace ComponentInstaller
         public static async Task<string> DownloadAsync(Component c, string dir,
             Action<string, int?> progress, System.Threading.CancellationToken ct)
         {
-            using (var resp = await Http.GetAsync(c.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct))
+            var url = c.DownloadUrl;
+            var mirror = Environment.GetEnvironmentVariable("COMPONENT_DOWNLOAD_MIRROR"); // e.g. http://127.0.0.1:8731
+            if (!string.IsNullOrEmpty(mirror)) url = mirror.TrimEnd('/') + new Uri(url).PathAndQuery;
+            using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 resp.EnsureSuccessStatusCode();
                 var name = Path.GetFileName(resp.RequestMessage.RequestUri.AbsolutePath);
