@@ -266,7 +266,7 @@ namespace ComponentInstaller
                 if (_busy) { e.Cancel = true; _message.ForeColor = Fg;
                     _message.Text = "Please wait for the install to finish before closing."; }
             };
-            Refresh_();
+            RefreshStatus();
         }
 
         static System.IO.Stream Resource(string name) =>
@@ -293,7 +293,7 @@ namespace ComponentInstaller
             return b;
         }
 
-        void Refresh_()
+        void RefreshStatus()
         {
             int missing = 0;
             foreach (var c in Component.All)
@@ -372,7 +372,7 @@ namespace ComponentInstaller
                 ControlBox = true;
             }
 
-            Refresh_();
+            RefreshStatus();
             foreach (var c in todo.Where(c => c.IsInstalled())) SetStatus(c, "Done", Good);
             _barTrack.Visible = false;
             if (failed.Count > 0)
