@@ -269,7 +269,7 @@ namespace ComponentInstaller
             RefreshStatus();
         }
 
-        static System.IO.Stream Resource(string name) =>
+        static Stream Resource(string name) =>
             Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
 
         Button MakeButton(string text, bool primary, Rectangle bounds)
